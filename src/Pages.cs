@@ -793,9 +793,12 @@ static class Pages
         else
             Message($"PAGES {count}/{Count}", Color.white, new Color(StandOut, StandOut, StandOut), 3f);
 
-        // The drone stops the moment there's nothing left to find.
+        // The drone stops the moment there's nothing left to find, and swells to the new layer
+        // otherwise.
         if (count >= Count)
             StopMusic();
+        else
+            TriggerMusic(false);
 
         if (count >= Count && reward > 0)
         {

@@ -140,6 +140,9 @@ public class JobTests
         Assert.Contains("page collected, near Player: teleported", log);
         Assert.InRange(Vector3.Distance(tm.transform.position, player.transform.position), 6f, 16f);
         Assert.True(StaticOverlay.Alpha > 0f, "no jolt");
+        AudioSource music = Object.FindObjectsOfType<AudioSource>().Single(a => a.name == "Slender Page Music");
+        Assert.True(music.isPlaying);
+        Assert.Same(SlenderAssets.Music[0], music.clip);
     }
 
     [Fact]

@@ -24,18 +24,18 @@ internal static class World
     internal static Plugin Loaded;
     internal static string BootLog;
 
-    private class Tee(TextWriter inner) : TextWriter
+    private class Capture : TextWriter
     {
-        public override Encoding Encoding => inner.Encoding;
-        public override void Write(char value) { lock (log) log.Append(value); inner.Write(value); }
-        public override void WriteLine(string value) { lock (log) log.AppendLine(value); inner.WriteLine(value); }
+        public override Encoding Encoding => Encoding.UTF8;
+        public override void Write(char value) { lock (log) log.Append(value); }
+        public override void WriteLine(string value) { lock (log) log.AppendLine(value); }
     }
 
     /// <summary>Loads the plug-in as BepInEx does, over a config file with one value set and one out of range.</summary>
     internal static void Boot()
     {
         if (Loaded) return;
-        Console.SetOut(new Tee(Console.Out));
+        Console.SetOut(new Capture());
         Directory.CreateDirectory("BepInEx/config");
         File.WriteAllText("BepInEx/config/galletia.slenderman.cfg", "[Spawning]\nDifficultyTier = 7\nRarity = 40\n");
         var manager = new GameObject("BepInEx_Manager");
