@@ -10,7 +10,7 @@ using Random = UnityEngine.Random;
 
 public class PrefabRef
 {
-    public string PrefabName, ResourcePath;
+    public string PrefabName;
     public GameObject Prefab;
 }
 

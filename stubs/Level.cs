@@ -174,7 +174,7 @@ public static class Level
 
         ThinMan = ScriptableObject.CreateInstance<EnemySetup>();
         ThinMan.name = "Enemy - Thin Man";
-        ThinMan.spawnObjects.Add(new PrefabRef { PrefabName = thin.name, ResourcePath = "Enemies/" + thin.name, Prefab = thin });
+        ThinMan.spawnObjects.Add(new PrefabRef { PrefabName = thin.name, Prefab = thin });
     }
 
     private static GameObject Child(GameObject parent, string name, params System.Type[] components)

@@ -18,7 +18,7 @@ namespace REPOLib.Modules
         public static PrefabRef RegisterNetworkPrefab(string path, GameObject prefab)
         {
             if (!prefab || prefabs.ContainsKey(path)) return null;
-            return prefabs[path] = new PrefabRef { PrefabName = prefab.name, ResourcePath = path, Prefab = prefab };
+            return prefabs[path] = new PrefabRef { PrefabName = prefab.name, Prefab = prefab };
         }
 
         // Single player: a plain copy. In a room: the copy's view carries the instantiation data.

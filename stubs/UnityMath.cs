@@ -195,8 +195,6 @@ public class Transform : Component
 
     public Transform parent { get => parentT; set => SetParent(value, true); }
     public Transform root => parentT ? parentT.root : this;
-    public int childCount => children.Count;
-    public Transform GetChild(int i) => children[i];
 
     public void SetParent(Transform p, bool worldPositionStays = true)
     {

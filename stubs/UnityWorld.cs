@@ -164,7 +164,6 @@ namespace UnityEngine
         internal static readonly Mesh Quad = Box("Quad", new Vector3(1f, 1f, 0f)), Cube = Box("Cube", Vector3.one);
 
         private static Mesh Box(string name, Vector3 size) => new() { name = name, bounds = new Bounds(Vector3.zero, size) };
-        public int vertexCount => vertices.Length;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
@@ -211,7 +210,6 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> colors = new();
         public void Clear() => colors.Clear();
         public void SetColor(string property, Color c) => colors[property] = c;
-        public Color GetColor(string property) => colors.TryGetValue(property, out Color c) ? c : default;
     }
 
     public enum TextureFormat { RGBA32 = 4 }

@@ -280,6 +280,7 @@ public class JobTests
         AudioSource music = Object.FindObjectsOfType<AudioSource>().Single(a => a.name == "Slender Page Music");
         Assert.True(music.isPlaying);
         Assert.Same(SlenderAssets.Music[0], music.clip);
+        Assert.Same(SlenderAssets.Sting, Object.FindObjectsOfType<AudioSource>().Single(a => a.name == "Slender Sting").lastOneShot);
 
         player = World.NewLevel();
         Plugin.PageMusic.Value = false;
