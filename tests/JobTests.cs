@@ -194,16 +194,20 @@ public class JobTests
     [Fact]
     public void Job09_HeRoamsOnlyWhereNoPlayerSees()
     {
-        PlayerAvatar player = World.NewLevel();
-        EnemyThinMan tm = World.Spawn(new Vector3(25f, 0f, 15f));
-        World.Face(player, new Vector3(5f, 0f, 20f));
-        for (int i = 0; i < 5; i++)
+        PlayerAvatar player = World.NewLevel(walls: false);
+        player.playerHealth.godMode = true;
+        EnemyThinMan tm = World.Spawn(new Vector3(2f, 0f, 18f));
+        // Once he has been seen, the player rests: nothing appears in their sight.
+        World.Face(player, tm.transform.position);
+        World.Run(0.2f);
+        World.Face(player, new Vector3(30f, 0f, 5f));
+        for (int i = 0; i < 20; i++)
         {
             tm.teleportRoamTimer = 0f;
             World.Run(0.1f);
             Assert.False(tm.enemy.OnScreen.GetOnScreen(player));
         }
-        Assert.Equal(5, Regex.Matches(World.Log, @"\] (roam|near Player): teleported").Count);
+        Assert.Equal(20, Regex.Matches(World.Log, @"\] (roam|near Player): teleported").Count);
     }
 
     [Fact]
