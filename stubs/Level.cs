@@ -137,7 +137,9 @@ public static class Level
         valuable.audioPreset = ScriptableObject.CreateInstance<PhysAudio>();
         valuable.audioPreset.name = "Phys Audio Car";
         valuable.durabilityPreset = ScriptableObject.CreateInstance<Durability>();
-        Child(car, "Collider", typeof(PhysGrabObjectCollider), typeof(BoxCollider)).GetComponent<BoxCollider>().size = new Vector3(0.3f, 0.15f, 0.15f);
+        var collider = Child(car, "Collider", typeof(PhysGrabObjectCollider), typeof(BoxCollider));
+        collider.layer = car.layer;
+        collider.GetComponent<BoxCollider>().size = new Vector3(0.3f, 0.15f, 0.15f);
         var mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
         Object.DestroyImmediate(mesh.GetComponent<Collider>());
         mesh.transform.SetParent(car.transform, false);

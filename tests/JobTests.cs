@@ -256,7 +256,7 @@ public class JobTests
         PlayerAvatar player = World.NewLevel();
         EnemyThinMan tm = World.Spawn(new Vector3(5f, 0f, 8f));
         World.Face(player, tm.transform.position);
-        World.Run(Plugin.ExposureFree + 2f);
+        World.Run(Plugin.ExposureFree + 0.5f);
         Assert.True(StaticOverlay.Sanity < 100f);
         Assert.True(StaticOverlay.Alpha > 0f);
         World.Run(8f);
@@ -267,9 +267,9 @@ public class JobTests
     [Fact]
     public void Job13_SeeingHimSwellsTheDroneAndStingsOnce()
     {
-        World.Run(Plugin.StingCooldown);
         PlayerAvatar player = World.NewLevel();
         player.playerHealth.godMode = true;
+        World.Run(Plugin.StingCooldown);
         EnemyThinMan tm = World.Spawn(new Vector3(5f, 0f, 12f));
         World.Face(player, tm.transform.position);
         World.Run(0.5f);

@@ -147,6 +147,11 @@ public class RuleTests
         string log = World.Log;
         Assert.Contains("x0.60, pressure 4)", log.Split('\n').Single(l => l.Contains("left: away")));
         Assert.Contains("x1.57, pressure 4)", log.Split('\n').Single(l => l.Contains("arrived: stays")));
+
+        // A page taken while he is away calls him back within 5 s.
+        parent.Despawn();
+        Pages.HostTake(4, PlayerAvatar.instance);
+        Assert.Equal(5f, parent.DespawnedTimer);
     }
 
     [Fact]
