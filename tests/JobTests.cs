@@ -224,10 +224,8 @@ public class JobTests
     [Fact]
     public void Job11_TheGrabIsCappedAndTakesTheTarget()
     {
-        PlayerAvatar player = World.NewLevel();
-        player.playerHealth.godMode = true;
-        EnemyThinMan tm = World.Spawn(new Vector3(5f, 0f, 12f));
-        World.Face(player, tm.transform.position);
+        EnemyThinMan tm = World.SpawnInView(new Vector3(5f, 0f, 12f));
+        PlayerAvatar player = PlayerAvatar.instance;
         World.Run(0.2f);
         Assert.Equal(1f, StaticOverlay.Alpha);
         Assert.All(new[] { tm.anim.notice, tm.anim.screamLocal, tm.anim.screamGlobal, tm.anim.zoom, tm.anim.attack },
@@ -253,14 +251,12 @@ public class JobTests
     [Fact]
     public void Job12_WatchingHimDrainsSanityUntilHeTakesYou()
     {
-        PlayerAvatar player = World.NewLevel();
-        EnemyThinMan tm = World.Spawn(new Vector3(5f, 0f, 8f));
-        World.Face(player, tm.transform.position);
+        World.SpawnInView(new Vector3(5f, 0f, 8f), godMode: false);
         World.Run(Plugin.ExposureFree + 0.5f);
         Assert.True(StaticOverlay.Sanity < 100f);
         Assert.True(StaticOverlay.Alpha > 0f);
         World.Run(8f);
-        Assert.True(player.isDisabled);
+        Assert.True(PlayerAvatar.instance.isDisabled);
         Assert.Contains("Player's sanity ran out: taking them.", World.Log);
     }
 

@@ -104,10 +104,7 @@ public class RuleTests
     [Fact]
     public void Stalking_WatchedHeStaysAndRetriesEachSecond_UntilTheCoinFlipAfter22s()
     {
-        PlayerAvatar player = World.NewLevel();
-        player.playerHealth.godMode = true;
-        EnemyThinMan tm = World.Spawn(new Vector3(5f, 0f, 9f));
-        World.Face(player, tm.transform.position);
+        EnemyThinMan tm = World.SpawnInView(new Vector3(5f, 0f, 9f));
         World.Run(0.5f);
         tm.teleportRoamTimer = 0f;
         World.Run(0.1f);

@@ -88,6 +88,15 @@ internal static class World
         return tm;
     }
 
+    /// <summary>A fresh level with him standing at a spot in this machine's player's view.</summary>
+    internal static EnemyThinMan SpawnInView(Vector3 at, bool godMode = true)
+    {
+        PlayerAvatar player = NewLevel();
+        player.playerHealth.godMode = godMode;
+        Face(player, at);
+        return Spawn(at);
+    }
+
     internal static void Face(PlayerAvatar p, Vector3 target)
     {
         Vector3 d = target - p.transform.position;
