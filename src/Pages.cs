@@ -910,7 +910,20 @@ static class Pages
         var player = PlayerAvatar.instance;
         if (!player || player.isDisabled) return;
         var eye = Camera.main ? Camera.main.transform.position : player.transform.position;
+        float nearest = NearestOnScreen(eye);
 
+        // Within 20 m on screen, the drone's hold is refreshed.
+        if (nearest <= 20f) TriggerMusic(true);
+
+        bool close = nearest <= 10f;
+        // The sting plays only on entering 10 m, and no sooner than 30 s after the last one.
+        if (close && !seenClose && Time.time >= stingReady) PlaySting(nearest);
+        seenClose = close;
+    }
+
+    /// <summary>How far from the eye the nearest Slender Man on this screen stands; MaxValue for none.</summary>
+    internal static float NearestOnScreen(Vector3 eye)
+    {
         float nearest = float.MaxValue;
         foreach (var t in SlenderTag.All)
         {
@@ -924,14 +937,7 @@ static class Pages
             if (enemy.EnemyParent && !enemy.EnemyParent.Spawned) continue;
             nearest = Mathf.Min(nearest, Vector3.Distance(eye, tm.transform.position));
         }
-
-        // Within 20 m on screen, the drone's hold is refreshed.
-        if (nearest <= 20f) TriggerMusic(true);
-
-        bool close = nearest <= 10f;
-        // The sting plays only on entering 10 m, and no sooner than 30 s after the last one.
-        if (close && !seenClose && Time.time >= stingReady) PlaySting(nearest);
-        seenClose = close;
+        return nearest;
     }
     static void PlaySting(float distance)
     {

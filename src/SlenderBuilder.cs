@@ -23,10 +23,10 @@ internal static class SlenderBuilder
         // Idempotent: a later level keeps the first prefab.
         if (Setup) return;
 
-        EnemySetup thin = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 }
-            .SelectMany(list => list).FirstOrDefault(s => s && s.TryGetEnemyParent(out EnemyParent p) && p.GetComponentInChildren<EnemyThinMan>(true))
+        EnemyParent source = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 }
+            .SelectMany(list => list).Select(s => s && s.TryGetEnemyParent(out EnemyParent p) ? p : null)
+            .FirstOrDefault(p => p && p.GetComponentInChildren<EnemyThinMan>(true))
             ?? throw new Exception("No Thin Man in the enemy director's lists to build Slender Man on.");
-        thin.TryGetEnemyParent(out EnemyParent source);
 
         var holder = new GameObject("SlenderMan Prefab");
         // Inactive, so the copy under it does not wake up as a live enemy.

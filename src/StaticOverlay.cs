@@ -39,7 +39,7 @@ internal static class StaticOverlay
         recoverPause -= dt;
 
         float distance = SeenAt();
-        if (distance >= 0f)
+        if (distance < float.MaxValue)
         {
             Exposure += dt;
             unseenFor = 0f;
@@ -61,22 +61,13 @@ internal static class StaticOverlay
         Draw();
     }
 
-    /// <summary>How far away the local player sees him, or -1 when they don't (or can't be taken).</summary>
+    /// <summary>How far away the local player sees him; MaxValue when they don't (or can't be taken).</summary>
     private static float SeenAt()
     {
         PlayerAvatar player = PlayerAvatar.instance;
-        if (!player || player.isDisabled || !player.playerHealth || player.playerHealth.godMode) return -1f;
-        if (EnemyDirector.instance && EnemyDirector.instance.debugNoVision.Contains(player.steamID)) return -1f;
-        Vector3 eye = Camera.main ? Camera.main.transform.position : player.transform.position;
-        float nearest = -1f;
-        foreach (SlenderTag t in SlenderTag.All)
-        {
-            Enemy enemy = t && t.tm && !t.dancing ? t.tm.enemy : null;
-            if (!enemy || !enemy.OnScreen || (enemy.EnemyParent && !enemy.EnemyParent.Spawned) || !enemy.OnScreen.OnScreenLocal) continue;
-            float d = Vector3.Distance(eye, t.tm.transform.position);
-            if (nearest < 0f || d < nearest) nearest = d;
-        }
-        return nearest;
+        if (!player || player.isDisabled || !player.playerHealth || player.playerHealth.godMode) return float.MaxValue;
+        if (EnemyDirector.instance && EnemyDirector.instance.debugNoVision.Contains(player.steamID)) return float.MaxValue;
+        return Pages.NearestOnScreen(Camera.main ? Camera.main.transform.position : player.transform.position);
     }
 
     private static void RanOut()
