@@ -31,7 +31,7 @@ static class Pages
     const float StandMaxHorizontal = 1.2f;
     const float RewardShowSeconds = 3.5f;   // count-up over the first second, then held
 
-    private const int Count = 8;
+    private const int Count = Plugin.PageCount;
 
     public static int Taken => count;
     /// <summary>
@@ -41,11 +41,11 @@ static class Pages
 
     /// Meter-rate multiplier from the nag: +4 % per page taken, capped at 7 pages (28 %);
     /// 1 = back to normal once all eight are in.
-    static int Pressure => Mathf.Min(count, 7);
+    static int Pressure => Mathf.Min(count, Plugin.MaxPressure);
     /// <summary>
     /// Examples: 3 pages → 1.12, 7 pages → 1.28, all 8 → back to 1.
     /// </summary>
-    public static float MeterMultiplier => AllTaken ? 1f : 1f + 0.04f * Pressure;
+    public static float MeterMultiplier => AllTaken ? 1f : 1f + Plugin.MeterPerPage * Pressure;
 
     static int rewardShown;
     static float rewardTimer;
@@ -530,14 +530,14 @@ static class Pages
         // lastProgress is −1 until a page is taken this level, so the beacon needs a real take 180
         // s back.
         bool on = target >= 0 && pages[target] && pages[target].outline && lastProgress >= 0f
-                  && Time.time - lastProgress >= 180f;
+                  && Time.time - lastProgress >= Plugin.BeaconDelay;
         // Acts only when the state changes, so the message appears once per switch-on.
         if (on == beaconOn) return;
         beaconOn = on;
         beaconPage = on ? target : -1;
         if (on)
         {
-            Plugin.Log.LogDebug($"[Slender] no page found for {180f:0} s: page {target + 1}'s highlight now shows through walls.");
+            Plugin.Log.LogDebug($"[Slender] no page found for {Plugin.BeaconDelay:0} s: page {target + 1}'s highlight now shows through walls.");
             Message("THE LAST PAGE IS GLOWING", Color.white, new Color(0.8f, 0.75f, 0.5f), 3f);
         }
     }
@@ -848,11 +848,11 @@ static class Pages
         }
         music.outputAudioMixerGroup = SlenderAssets.Mixer;
         // Before any page is taken, the sighting swell plays at half level.
-        musicPeak = count <= 0 ? 0.5f : 1f; // half for the seen-him bump
+        musicPeak = count <= 0 ? Plugin.AmbienceNoPageVolume : 1f; // half for the seen-him bump
 
         // Only a swell that starts from silence is logged; retriggers just extend the 20 s hold.
         bool fresh = musicHold <= 0f;
-        musicHold = 20f;
+        musicHold = Plugin.AmbienceHold;
         // The clip restarts only on a layer change or after it stopped, otherwise it keeps
         // playing.
         if (layer != musicLayer || !music.isPlaying)
@@ -886,15 +886,15 @@ static class Pages
         {
             musicHold -= Time.deltaTime;
             // Rises over 1.5 s while held and falls over 6 s after, up to a volume of 0.35 × peak.
-            musicLevel = Mathf.MoveTowards(musicLevel, 1f, Time.deltaTime / 1.5f);
+            musicLevel = Mathf.MoveTowards(musicLevel, 1f, Time.deltaTime / Plugin.AmbienceFadeIn);
             if (musicHold <= 0f) Plugin.Log.LogDebug("[Slender] drone fading out.");
         }
         else
         {
-            musicLevel = Mathf.MoveTowards(musicLevel, 0f, Time.deltaTime / 6f);
+            musicLevel = Mathf.MoveTowards(musicLevel, 0f, Time.deltaTime / Plugin.AmbienceFadeOut);
         }
 
-        music.volume = 0.35f * musicPeak * musicLevel;
+        music.volume = Plugin.AmbienceVolume * musicPeak * musicLevel;
         // Stops the clip once silent, so the next trigger starts it fresh.
         if (musicLevel <= 0f && musicHold <= 0f && music.isPlaying) { music.Stop(); musicLayer = -1; }
     }
@@ -913,9 +913,9 @@ static class Pages
         float nearest = NearestOnScreen(eye);
 
         // Within 20 m on screen, the drone's hold is refreshed.
-        if (nearest <= 20f) TriggerMusic(true);
+        if (nearest <= Plugin.AmbienceSightDistance) TriggerMusic(true);
 
-        bool close = nearest <= 10f;
+        bool close = nearest <= Plugin.StingDistance;
         // The sting plays only on entering 10 m, and no sooner than 30 s after the last one.
         if (close && !seenClose && Time.time >= stingReady) PlaySting(nearest);
         seenClose = close;
@@ -942,7 +942,7 @@ static class Pages
     static void PlaySting(float distance)
     {
         // The cooldown starts even when the sting clip is missing.
-        stingReady = Time.time + 30f;
+        stingReady = Time.time + Plugin.StingCooldown;
         StaticOverlay.Flash($"first sight of him {distance:0} m away", false);
         if (!SlenderAssets.Sting)
         {

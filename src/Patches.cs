@@ -137,12 +137,12 @@ internal static class Patches
         if (_spawn || _leave || !SlenderTag.Is(__instance, out var tag) || !SemiFunc.IsMasterClientOrSingleplayer()) return true;
         // While dancing he never roams. The timer is set to 1 s so the check comes back a second
         // later.
-        if (tag.dancing) { __instance.teleportRoamTimer = 1f; __result = false; return false; }
+        if (tag.dancing) { __instance.teleportRoamTimer = RetrySeconds; __result = false; return false; }
         try
         {
             __result = Stalker.MayTeleport(__instance, tag) && Stalker.Roam(__instance);
             // A failed roam retries in 1 s instead of waiting a full roam timer.
-            if (!__result) __instance.teleportRoamTimer = 1f;
+            if (!__result) __instance.teleportRoamTimer = RetrySeconds;
             return false;
         }
         catch (Exception e) { Plugin.Log.LogWarning("[Slender] roam teleport failed: " + e.Message); }
@@ -266,9 +266,9 @@ internal static class Patches
         foreach (var p in Alive())
             if (__instance.enemy.OnScreen.GetOnScreen(p) && Vector3.Distance(p.transform.position, __instance.transform.position) < 20f) watching++;
         // With StareCount 2, one watcher is never enough. Players farther than 20 m don't count.
-        if (watching < 2) return true;
+        if (watching < Plugin.StareCount) return true;
         // Blocks this stare check until the cooldown is back to 0 or below.
-        tag.stareCooldown = 15f;
+        tag.stareCooldown = Plugin.StareCooldown;
         Plugin.Log.LogDebug($"[Slender] {watching} players staring: driven off.");
         __instance.UpdateState(EnemyThinMan.State.Stand);
         // A leave teleport first. If that fails, a plain teleport, which goes through the roam
@@ -346,7 +346,7 @@ internal static class Patches
     [HarmonyPostfix]
     private static void TentacleLogic(EnemyThinMan __instance)
     {
-        if (__instance.tentacleLerp > 0.9f && SlenderTag.Is(__instance)) __instance.tentacleLerp = 0.9f;
+        if (__instance.tentacleLerp > Plugin.MeterCap && SlenderTag.Is(__instance)) __instance.tentacleLerp = Plugin.MeterCap;
     }
 
     [HarmonyPatch(typeof(EnemyThinMan), nameof(EnemyThinMan.StateDamage))]
@@ -361,7 +361,7 @@ internal static class Patches
         // A god-mode target is released instead of killed.
         if (target.playerHealth && target.playerHealth.godMode) { __instance.playerTarget = null; return; }
         Plugin.Log.LogDebug("[Slender] taking " + target.playerName + ".");
-        target.playerHealth.HurtOther(999, target.transform.position, false, SemiFunc.EnemyGetIndex(__instance.enemy));
+        target.playerHealth.HurtOther(Plugin.KillDamage, target.transform.position, false, SemiFunc.EnemyGetIndex(__instance.enemy));
         __instance.stateTimer = 0.5f;
         __instance.stateImpulse = false;
     }
@@ -406,6 +406,6 @@ internal static class Patches
         if (!tm) { Plugin.Log.LogDebug("[Slender] sanity kill for " + target.playerName + " ignored: he isn't in the level."); return; }
 
         Plugin.Log.LogDebug("[Slender] " + target.playerName + "'s sanity ran out: taking them.");
-        target.playerHealth.HurtOther(999, target.transform.position, false, SemiFunc.EnemyGetIndex(tm.enemy));
+        target.playerHealth.HurtOther(Plugin.KillDamage, target.transform.position, false, SemiFunc.EnemyGetIndex(tm.enemy));
     }
 }

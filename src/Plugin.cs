@@ -119,7 +119,7 @@ public class Plugin : BaseUnityPlugin
         // added here.
         harmony.PatchAll(typeof(Patches));
         harmony.PatchAll(typeof(SlenderNet.Attach));
-        Log.LogInfo("SlenderMan 1.0.2 loaded.");
+        Log.LogInfo($"{Name} {Version} loaded.");
     }
 
     private void Update()

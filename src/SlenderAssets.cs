@@ -18,7 +18,7 @@ internal static class SlenderAssets
     public static Material BaseMaterial;
     private static Mesh mesh;
     private static Texture2D body, staticTex;
-    private static readonly Texture2D[] pages = new Texture2D[8];
+    private static readonly Texture2D[] pages = new Texture2D[Plugin.PageCount];
 
     public static byte[] Embedded(string name)
     {

@@ -333,11 +333,11 @@ namespace SlenderMan
             // The index is the first instantiation datum, when it is an int.
             if (view && view.InstantiationData is { Length: > 0 } data && data[0] is int i)
                 index = i;
-            if (index < 0 || index >= 8)
+            if (index < 0 || index >= Plugin.PageCount)
             {
                 Plugin.Log.LogWarning($"[Slender] page with no valid index ({index}).");
                 // There are eight pages, numbered 0 to 7. A page with no data (-1) becomes page 0.
-                index = Mathf.Clamp(index, 0, 7);
+                index = Mathf.Clamp(index, 0, Plugin.PageCount - 1);
             }
 
             // It is pinned where it was spawned.

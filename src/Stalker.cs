@@ -51,7 +51,7 @@ internal static class Stalker
     /// <summary>
     /// From six pages on, MayTeleport always allows a move.
     /// </summary>
-    private static bool Late => Pages.Taken >= 6;
+    private static bool Late => Pages.Taken >= Plugin.LatePage;
     #endregion
 
     #region Pressure
@@ -65,9 +65,9 @@ internal static class Stalker
     /// </summary>
     internal static int Pressure => Pages.AllTaken
         ? 0
-        : Mathf.Min(7, Mathf.Max(Pages.Taken, Mathf.FloorToInt(Minutes * 60f / 120f)));
+        : Mathf.Min(Plugin.MaxPressure, Mathf.Max(Pages.Taken, Mathf.FloorToInt(Minutes * 60f / Plugin.PressureSeconds)));
 
-    private static float P01 => Pressure / 7f;
+    private static float P01 => Pressure / (float)Plugin.MaxPressure;
 
     /// <summary>
     /// Newly appearing: 100 -> 40 % spawn rolls at 0 -> 7, so he's closer from early on.
@@ -85,7 +85,7 @@ internal static class Stalker
     internal static void SetAllPagesAway(EnemyParent parent)
     {
         // Away for 5 min, thirty seconds shorter every two minutes of the level, 120 s floor.
-        float seconds = Mathf.Max(120f, 300f - 30f * Mathf.Floor(Minutes / 2f));
+        float seconds = Mathf.Max(Plugin.AllPagesAwayMin, Plugin.AllPagesAwayMax - Plugin.AllPagesAwayPerTwoMinutes * Mathf.Floor(Minutes / 2f));
         // Example: 7 minutes in gives 300 - 30 * 3 = 210 s. The 120 s floor is reached at 12
         // minutes.
         parent.DespawnedTimer = seconds;
@@ -182,7 +182,7 @@ internal static class Stalker
                 continue;
 
             foreach (PlayerAvatar p in alive)
-                if (e.OnScreen.GetOnScreen(p) && Vector3.Distance(p.transform.position, tag.tm.transform.position) <= 25f)
+                if (e.OnScreen.GetOnScreen(p) && Vector3.Distance(p.transform.position, tag.tm.transform.position) <= Plugin.RestSightDistance)
                 {
                     lastSeen[p] = now;
                     // Add is false for a player already resting, so the log fires once per rest.
@@ -240,12 +240,12 @@ internal static class Stalker
     {
         if (Late || !AnyoneSees(tm))
             return true;
-        if (tag.watchedFor < 22f)
+        if (tag.watchedFor < Plugin.LongStare)
             return false;
         // The watch clock restarts either way, so the next roll needs another 22 s.
         tag.watchedFor = 0f;
-        bool move = Random.value < 0.5f;
-        Plugin.Log.LogDebug($"[Slender] watched for {22f:0} s straight: {(move ? "relocating" : "staying put")}.");
+        bool move = Random.value < Plugin.LongStareRelocateChance;
+        Plugin.Log.LogDebug($"[Slender] watched for {Plugin.LongStare:0} s straight: {(move ? "relocating" : "staying put")}.");
         return move;
     }
     #endregion
@@ -297,7 +297,7 @@ internal static class Stalker
             PlayerAvatar t = Loneliest();
             if (t)
             {
-                list = SemiFunc.LevelPointGetWithinDistance(t.transform.position, 6f, 16f);
+                list = SemiFunc.LevelPointGetWithinDistance(t.transform.position, Plugin.NearMin, Plugin.NearMax);
                 why = "near " + Name(t);
             }
         }
@@ -323,7 +323,7 @@ internal static class Stalker
     {
         if (!tm || !target)
             return false;
-        List<LevelPoint> list = SemiFunc.LevelPointGetWithinDistance(target.transform.position, 6f, 16f);
+        List<LevelPoint> list = SemiFunc.LevelPointGetWithinDistance(target.transform.position, Plugin.NearMin, Plugin.NearMax);
         return TeleportHidden(tm, list, why + ", near " + Name(target));
     }
 
@@ -368,9 +368,9 @@ internal static class Stalker
         if (resting.Count == 0) return true;
 
         // The test point sits 2.4 * 0.65 = 1.56 m above the level point.
-        Vector3 chest = spot + Vector3.up * 2.4f * 0.65f;
+        Vector3 chest = spot + Vector3.up * Plugin.Height * 0.65f;
         foreach (PlayerAvatar p in resting)
-            if (p && Resting(p) && Sees(p, chest, 60f, mask))
+            if (p && Resting(p) && Sees(p, chest, Plugin.ViewHalfAngle, mask))
                 return false;
         return true;
     }
@@ -382,9 +382,9 @@ internal static class Stalker
 
     private static bool HiddenFromAll(Vector3 spot, int mask)
     {
-        Vector3 chest = spot + Vector3.up * 2.4f * 0.65f;
+        Vector3 chest = spot + Vector3.up * Plugin.Height * 0.65f;
         foreach (PlayerAvatar p in Alive())
-            if (Sees(p, chest, 60f, mask))
+            if (Sees(p, chest, Plugin.ViewHalfAngle, mask))
                 return false;
         return true;
     }
