@@ -201,7 +201,7 @@ static class Pages
                     // far point does not always win, while distant points still mostly beat close
                     // ones.
                     float d = chosen.Min(c => Vector3.Distance(c, p.transform.position))
-                        * Random.Range(0.8f, StandMaxHorizontal);
+                        * Random.Range(0.8f, 1.2f);
                     if (d > best) { best = d; lp = p; }
                 }
             }
@@ -439,7 +439,7 @@ static class Pages
                 // Only the horizontal distance to the reachable nav spot counts.
                 if (offset.magnitude > StandMaxHorizontal) { rejected++; continue; }
                 // The page sits 0.016 m in front of the wall surface.
-                pos = hit.point + n * 0.016f;
+                pos = hit.point + n * SlenderPage.WallGap;
                 // A small random tilt of up to ±8° within the wall plane.
                 rot = Quaternion.LookRotation(-n, Vector3.up) * Quaternion.Euler(0f, 0f, Random.Range(-8f, 8f));
                 // Reports the actual height above the level point, not the sampled one.
@@ -513,7 +513,7 @@ static class Pages
     {
         introShown = true;
         Plugin.Log.LogDebug($"[Slender] \"collect all {Count} pages\" shown ({why}).");
-        Message($"COLLECT ALL {Count} PAGES", Color.white, new Color(StandOut, StandOut, StandOut), 3f);
+        Message($"COLLECT ALL {Count} PAGES", Color.white, new Color(0.6f, 0.6f, 0.6f), 3f);
     }
 
     static readonly float[] glow = new float[Count];
@@ -543,7 +543,7 @@ static class Pages
     }
 
     internal static void Toast(string text)
-        => Message(text, Color.white, new Color(StandOut, StandOut, StandOut), 2f);
+        => Message(text, Color.white, new Color(0.6f, 0.6f, 0.6f), 2f);
 
     // Screen-space marker for a page hidden behind something, sized to its distance.
     static void Marker(int i, bool show, Vector3 vp, float dist, Camera cam)
@@ -791,7 +791,7 @@ static class Pages
         if (count >= Count)
             Message(reward > 0 ? $"{Count}/{Count} PAGES  +{SemiFunc.DollarGetString(reward)}K" : $"{Count}/{Count} PAGES", Color.white, new Color(0.8f, 0.1f, 0.1f), 4f);
         else
-            Message($"PAGES {count}/{Count}", Color.white, new Color(StandOut, StandOut, StandOut), 3f);
+            Message($"PAGES {count}/{Count}", Color.white, new Color(0.6f, 0.6f, 0.6f), 3f);
 
         // The drone stops the moment there's nothing left to find, and swells to the new layer
         // otherwise.

@@ -29,7 +29,7 @@ namespace SlenderMan
         // light enough to be carried about, but not a card
         private const float Mass = 0.2f;
 
-        internal const float WallGap = 0.015999999f;
+        internal const float WallGap = 0.016f;
 
         // The page's outline renderer and its own face material.
         internal Renderer outline;
