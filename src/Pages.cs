@@ -477,10 +477,9 @@ static class Pages
         {
             if (ShopCostUI.instance)
             {
-                int full = rewardShown;
                 // Counts up over the first second, then holds.
                 ShopCostUI.instance.animatedValue = Mathf.CeilToInt(
-                    Mathf.Lerp(0, full, Mathf.Clamp01((RewardShowSeconds - rewardTimer) / 1f)));
+                    Mathf.Lerp(0, rewardShown, Mathf.Clamp01(RewardShowSeconds - rewardTimer)));
                 ShopCostUI.instance.Show();                 // the bar you watch fill
             }
             if (CurrencyUI.instance) CurrencyUI.instance.Show();

@@ -97,8 +97,8 @@ internal static class Patches
         for (int i = 1; i < 6; i++)
         {
             // GetMethod can be null past the top of the stack, hence the null-conditional chain.
-            string declaring = new System.Diagnostics.StackFrame(i, false).GetMethod()?.DeclaringType?.Assembly.GetName().Name;
-            if (declaring != null && declaring == "ModTestKit")
+            string assembly = new System.Diagnostics.StackFrame(i, false).GetMethod()?.DeclaringType?.Assembly.GetName().Name;
+            if (assembly == "ModTestKit")
             {
                 if (!testKitLogged) { testKitLogged = true; Plugin.Log.LogDebug("[Slender] ignoring ModTestKit's NoSpawnDelay: he keeps his own time away."); }
                 return false;

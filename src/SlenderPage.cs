@@ -47,11 +47,11 @@ namespace SlenderMan
         {
             // With the sheet at 0.3 by 0.45 and a 0.12 margin, the quad spans 0.54 by 0.69.
             float worldW = Width + 2f * OutlineMargin;   // the outline quad spans the sheet plus the margin each side
-            float full = Height + 2f * OutlineMargin;
+            float worldH = Height + 2f * OutlineMargin;
             int width = 128;
             // The height follows the quad's aspect so texels stay square: 128 * 0.69 / 0.54 rounds
             // to 164.
-            int height = Mathf.RoundToInt(width * full / worldW);
+            int height = Mathf.RoundToInt(width * worldH / worldW);
 
             Texture2D texture = new Texture2D(width, height, TextureFormat.RGBA32, false)
             { name = "Slender Page Halo", wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
@@ -60,7 +60,7 @@ namespace SlenderMan
 
             // Distance from the sheet's own edge, as a fraction of the margin,
             // so the stroke is the same thickness whatever the sheet's shape.
-            float value(float px, float py)
+            float RimAlpha(float px, float py)
             {
                 // Zero anywhere inside the sheet, so the whole sheet area is fully opaque.
                 float dx = Mathf.Max(0f, Mathf.Abs(px) - Width * 0.5f);
@@ -76,7 +76,7 @@ namespace SlenderMan
             // half to plus half the width and height.
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
-                    pixels[y * width + x] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(value(((x + 0.5f) / width - 0.5f) * worldW, ((y + 0.5f) / height - 0.5f) * full) * 255f));
+                    pixels[y * width + x] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(RimAlpha(((x + 0.5f) / width - 0.5f) * worldW, ((y + 0.5f) / height - 0.5f) * worldH) * 255f));
 
             texture.SetPixels32(pixels);
             // The CPU copy is dropped after upload, so these pixels cannot be read back later.
@@ -182,8 +182,8 @@ namespace SlenderMan
                 if (behaviour is AudioLowPassFilter or AudioHighPassFilter or AudioReverbFilter
                     or AudioEchoFilter or AudioDistortionFilter or AudioChorusFilter)
                     UnityEngine.Object.DestroyImmediate(behaviour);
-            foreach (AudioSource source2 in page.GetComponentsInChildren<AudioSource>(true))
-                UnityEngine.Object.DestroyImmediate(source2);
+            foreach (AudioSource audioSource in page.GetComponentsInChildren<AudioSource>(true))
+                UnityEngine.Object.DestroyImmediate(audioSource);
             // The vanilla model is only hidden. The face quads added below are enabled in Start,
             // and the outline is not.
             foreach (Renderer renderer in page.GetComponentsInChildren<Renderer>(true))
@@ -218,8 +218,7 @@ namespace SlenderMan
             // returns the loaded assets.
             paper ??= Resources.FindObjectsOfTypeAll<PhysAudio>()
                 .FirstOrDefault(a => a && a.name.ToLowerInvariant().Contains("cloth"));
-            PhysAudio audio = paper;
-            if (audio) notValuable.audioPreset = audio;
+            if (paper) notValuable.audioPreset = paper;
             notValuable.hasHealth = false;
 
             PhysGrabObjectImpactDetector detector = page.GetComponent<PhysGrabObjectImpactDetector>();
@@ -429,7 +428,7 @@ namespace SlenderMan
             if (why == null) return;
 
             // With no spot found, the page stays where it is and is checked again in a second.
-            if (!Pages.HostFreshSpot(out Vector3 spot, out Quaternion normal))
+            if (!Pages.HostFreshSpot(out Vector3 spot, out Quaternion rotation))
             {
                 Plugin.Log.LogWarning($"[Slender] page {index + 1} {why}, but no fresh wall spot was found.");
                 return;
@@ -437,7 +436,7 @@ namespace SlenderMan
 
             Plugin.Log.LogDebug($"[Slender] page {index + 1} {why}: pinned again at {spot:0.0}.");
             pinPos = spot;
-            pinRot = normal;
+            pinRot = rotation;
             pinned = true;
             if (pgo.rb)
             {
@@ -445,9 +444,9 @@ namespace SlenderMan
                 pgo.rb.linearVelocity = Vector3.zero;
                 pgo.rb.angularVelocity = Vector3.zero;
                 pgo.rb.position = spot;
-                pgo.rb.rotation = normal;
+                pgo.rb.rotation = rotation;
             }
-            transform.SetPositionAndRotation(spot, normal);
+            transform.SetPositionAndRotation(spot, rotation);
             pgo.OverrideKinematic(0.25f);
         }
 
